@@ -11,8 +11,8 @@ public static class AppEnvironment {
 	public static bool 除錯 => false;
 	public static string 保固 => 軟設INV("保固");
 	public static string 保鮮 => 軟設INV("保鮮");
-	public static string 遠址 { get => 軟設("遠址"); set => 程設("", value); }
-	public static string 遠座 { get => 軟設("遠座"); set => 程設("", value); }
+	public static string 遠址 { get => 軟設("遠址"); set => 程設("遠址", value); }
+	public static string 遠座 { get => 軟設("遠座"); set => 程設("遠座", value); }
 	public static bool    IS軟裁 => 軟設("軟裁") == "是";
 	public static bool    IS服裁 => 軟設("服裁") == "是";
 	public static string 軟型  => 軟設("軟型");
@@ -125,11 +125,11 @@ public static class AppEnvironment {
 			程設(name,value);
 			if (name == "serverjudge") {
 				if (value == "0" || value == "false" || value == "no") value = "否"; else value = "是";
-				程設("",value);
+				程設("服裁",value);
 			}
 			else if (name == "clientjudge") {
 				if (value == "0" || value == "false" || value == "no") value = "否"; else value = "是";
-				程設("",value);
+				程設("軟裁",value);
 			}
 			else {
 				if (name == "start") value = "go";
@@ -168,6 +168,6 @@ public static class AppEnvironment {
 	//### _ObvaRia.sta:
 
 	public static bool 同意合約 { get => 軟設("同意合約") == "是"; set => 軟跡("同意合約", value ? "是" : "否"); }
-	public static string 防毒排除 { get => 軟設("防毒排除")	; set => 軟跡("", value); }
-	public static string 軟跡版本 { get => 軟設("軟跡版本")	; set => 軟跡("", value); }
+	public static string 防毒排除 { get => 軟設("防毒排除")	; set => 軟跡("防毒排除", value); }
+	public static string 軟跡版本 { get => 軟設("軟跡版本")	; set => 軟跡("軟跡版本", value); }
 }
