@@ -371,8 +371,7 @@ BOOL QueryInformationJobObject(HANDLE h, int info_class, void *info, DWORD lengt
         extended.Io = accounting.Io;
         extended.PeakProcessMemoryUsed = extended.PeakJobMemoryUsed = p->peak;
     }
-    size_t size = info_class == 1 ? offsetof(ACCOUNTING_INFORMATION, Io) : info_class == 8 ? sizeof accounting
-                : info_class == 9 ? sizeof extended : 0;
+    size_t size = info_class == 8 ? sizeof accounting : info_class == 9 ? sizeof extended : 0;
     if (!size) { errno = 87; return 0; }
     if (length < size) { errno = 24; return 0; }               /* ERROR_BAD_LENGTH */
     memcpy(info, info_class == 9 ? (void *)&extended : (void *)&accounting, size);

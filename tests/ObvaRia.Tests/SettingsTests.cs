@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using ObvaRia;
 
 namespace ObvaRia.Tests;
 
