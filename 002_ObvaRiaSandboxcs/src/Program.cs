@@ -181,8 +181,7 @@ class Program
                 }
             }
 
-            var runner = new SandboxRunner();
-            var report = runner.Run(config);
+            var report = new SandboxRunner().Run(config);
 
             string jsonOut = report.ToJson();
 
@@ -201,7 +200,7 @@ class Program
                 Console.Error.WriteLine(jsonOut);
             }
 
-            return report.Status == "Accepted" ? 0 : 1;
+            return report.Status == SandboxReport.Accepted ? 0 : 1;
         }
     }
 
