@@ -109,7 +109,7 @@ public class FileMonitor
         catch { }
 
         // Check new file count
-        if (_maxFileCount > 0 && (uint)(result.NewFilesCount) > _maxFileCount)
+        if (_maxFileCount > 0 && result.NewFilesCount > _maxFileCount)
         {
             if (!result.LimitExceeded)
             {
